@@ -36,7 +36,7 @@ public class StartTests : IDisposable
         Assert.Contains("首装业务程序与已交付版本不匹配",File.ReadAllText(Path.Combine(data,"FendanorYanbao","investigator-updates","last-error.txt")));
     }
 
-    [Fact] public void ARunningClientIsActivated() {
+    [Fact] public async Task ARunningClientIsActivated() {
         string token=Path.Combine(data,"FendanorYanbao","NativeClient").Replace('\\','/').ToLowerInvariant();
         string pipe;
         using(SHA256 sha=SHA256.Create()) pipe="FendanorYanbaoNative-"+Release.Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(token))).Substring(0,24);
@@ -49,7 +49,7 @@ public class StartTests : IDisposable
                 return line;
             });
             Assert.Equal(0,Start());
-            Assert.Equal("activate:investigator",heard.Result);
+            Assert.Equal("activate:investigator",await heard);
         }
     }
 }
