@@ -235,13 +235,13 @@ internal static class Launcher
             catch(IOException) { return false; }
             byte[] command=Encoding.ASCII.GetBytes("activate:investigator\n");
             p.Write(command,0,command.Length); p.Flush();
-            byte[] reply=new byte[64]; int n=0; Stopwatch exact=Stopwatch.StartNew();
+            byte[] reply=new byte[64]; int n=0; Stopwatch watch=Stopwatch.StartNew();
             while(n<reply.Length) {
                 IAsyncResult pending=p.BeginRead(reply,n,reply.Length-n,null,null);
                 using(WaitHandle ready=pending.AsyncWaitHandle) {
                     // Math.Max keeps the timeout at zero or above. WaitOne treats -1 as infinite
                     // and rejects other negatives. All reads share one 2500 ms budget.
-                    if(!ready.WaitOne(Math.Max(0,2500-(int)exact.ElapsedMilliseconds))) break;
+                    if(!ready.WaitOne(Math.Max(0,2500-(int)watch.ElapsedMilliseconds))) break;
                     int read=p.EndRead(pending);
                     if(read==0) break;
                     n+=read;
@@ -273,16 +273,16 @@ internal static class Launcher
     /// </summary>
     static bool ChildAlive() {
         try {
-            string[] owner=Read("child","").Split('|');
+            string[] record=Read("child","").Split('|');
             int pid; long start;
-            if(owner.Length!=3 || !int.TryParse(owner[0],out pid) || pid<=0 || !long.TryParse(owner[1],out start) || start<=0) return false;
+            if(record.Length!=3 || !int.TryParse(record[0],out pid) || pid<=0 || !long.TryParse(record[1],out start) || start<=0) return false;
             using(Process p=Process.GetProcessById(pid)) {
                 if(!string.Equals(p.ProcessName,Path.GetFileNameWithoutExtension("明图延包调查员端.exe"),StringComparison.OrdinalIgnoreCase) || p.StartTime.ToUniversalTime().Ticks!=start) return false;
                 ProcessModule module=p.MainModule;
                 return module!=null
                     && string.Equals(Path.GetFileName(module.FileName),"明图延包调查员端.exe",StringComparison.OrdinalIgnoreCase)
                     && module.FileVersionInfo.ProductName=="明图延包调查员端"
-                    && module.FileVersionInfo.FileVersion==owner[2];
+                    && module.FileVersionInfo.FileVersion==record[2];
             }
         } catch(ArgumentException){ return false; } catch(InvalidOperationException){ return false; } catch(System.ComponentModel.Win32Exception){ return false; } catch(IOException){ return false; } catch(UnauthorizedAccessException){ return false; }
     }
@@ -348,7 +348,7 @@ internal static class Launcher
             if(File.Exists(P("ready")) && Release.Number(Read("candidate","0.0.0.0"))<=Release.Number(Active())) File.Delete(P("ready"));
             try { Clean(); }
             catch(IOException e) { Note(e); }
-            Thread acquire=null;
+            Thread downloader=null;
             while(true) {
                 string current=Active();
                 string selected=current;
@@ -404,9 +404,9 @@ internal static class Launcher
                                 catch(UnauthorizedAccessException) {}
                             }
                             // At most one download thread runs; it keeps running across restarts.
-                            if(acquire==null || !acquire.IsAlive) {
-                                acquire=new Thread(delegate(){Download(selected);});
-                                acquire.IsBackground=true; acquire.Start();
+                            if(downloader==null || !downloader.IsAlive) {
+                                downloader=new Thread(delegate(){Download(selected);});
+                                downloader.IsBackground=true; downloader.Start();
                             }
                             Stopwatch watch=Stopwatch.StartNew();
                             while(true) {
