@@ -74,7 +74,7 @@ internal static class Launcher
         using (FileStream f=new FileStream(t,FileMode.CreateNew,FileAccess.Write,FileShare.None)) {
             byte[] b=Encoding.UTF8.GetBytes(value+"\n"); f.Write(b,0,b.Length); f.Flush(true);
         }
-        if(File.Exists(P(name))) System.IO.File.Replace(t,P(name),null); else File.Move(t,P(name));
+        if(File.Exists(P(name))) File.Replace(t,P(name),null); else File.Move(t,P(name));
     }
     static bool Blocked() { try { File.GetAttributes(P("block")); return true; } catch(FileNotFoundException){ return false; } }
     static string AppDir(string version) {
@@ -192,7 +192,7 @@ internal static class Launcher
                 if(!TryDelta(running,m,stage)) {
                     string archive=Path.Combine(stage,"package.zip");
                     using(FileStream stream=new FileStream(archive,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None)) {
-                        Fetch(Trust.PackageBase+"investigator-"+v.ToString()+".zip",stream,m.size);
+                        Fetch(Trust.PackageBase+"investigator-"+v+".zip",stream,m.size);
                         stream.Position=0;
                         Release.Unpack(stream,m,stage);
                     }
